@@ -1,5 +1,5 @@
 namespace BudgetStudio {
- public static class Brand{public const string Name="Budget Studio",Version="2.1.1",Product="BudgetStudio.Desktop.1";public static readonly System.Globalization.CultureInfo Dutch=System.Globalization.CultureInfo.GetCultureInfo("nl-NL");public static readonly string[] Months={"Januari","Februari","Maart","April","Mei","Juni","Juli","Augustus","September","Oktober","November","December"};
+ public static class Brand{public const string AppName="Budget Studio",Version="2.1.1",Product="BudgetStudio.Desktop.1";public static readonly System.Globalization.CultureInfo Dutch=System.Globalization.CultureInfo.GetCultureInfo("nl-NL");public static readonly string[] Months={"Januari","Februari","Maart","April","Mei","Juni","Juli","Augustus","September","Oktober","November","December"};
   public static string Money(decimal value){return value.ToString("C2",Dutch);}
   /// <summary>
   /// A comma is read as the Dutch decimal separator. Without a comma, "1.234" and "1.234.567" count

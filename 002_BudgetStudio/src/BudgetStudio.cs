@@ -81,7 +81,7 @@ namespace BudgetStudio
   /// </summary>
   static void Recalculate(BudgetYear year,BudgetItem item,int month){item.Paid[month-1]=year.Payments.Where(p=>p.ItemId==item.Id&&p.Month==month).Sum(p=>p.Amount);}}
  public sealed class DataStore:IDisposable{public readonly string Folder,FilePath;public AppData Data;string loadedHash;FileStream lease;
-  public static JavaScriptSerializer Serializer(){return new JavaScriptSerializer{MaxJsonLength=32*1024*1024,RecursionLimit=100};}
+  public static JavaScriptSerializer Serializer(){JavaScriptSerializer s=new JavaScriptSerializer{MaxJsonLength=32*1024*1024,RecursionLimit=100};s.RegisterConverters(new[]{new NullableArrays()});return s;}
   /// <summary>
   /// The lock file stays open with no sharing for the store's lifetime, keeping a second instance
   /// out of the same folder. If loading fails, the lock is released before rethrowing.
