@@ -139,7 +139,7 @@ public class DashboardTests : Harness {
     [Fact] public void EachPageCallsTheRightCallbacks() {
         Item("Huur", 900, kind: "fixed", day: 1); Item("Netflix", 15, kind: "subscription", day: 12, category: "Media");
         BudgetItem food = Item("Boodschappen", 400, category: ""); Item("Vakantie", 100, pot: true).Target = 1500;
-        Item("Oud", 20).ToMonth = 2;
+        Item("Oud", 20).ToMonth = 2; Item("Oude pot", 0, pot: true).ToMonth = 2;
         Payments.Record(Year, food, 3, 40, Year.Year + "-03-05", "b"); Payments.Record(Year, food, 3, 10, "", "a"); Payments.Record(Year, food, 4, 10, "", "april");
         Open(); Form.SelectMonth(3);
         Assert.Equal(new[] { "income", "view 0", "view 4", "view 1", "edit Huur", "edit Netflix" }, Scan(3).Keys);
