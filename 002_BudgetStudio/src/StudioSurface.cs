@@ -28,7 +28,6 @@ public class StudioSurface : Control {
     sealed class Block { public int Height; public bool Card; public Action Click; public Action<Graphics, Rectangle> Paint; public Rectangle Bounds; }
     readonly List<Block> blocks = new List<Block>();
     readonly VScrollBar scroll = new VScrollBar { Dock = DockStyle.Right, Visible = false, SmallChange = 40 };
-    int contentHeight;
 
     public StudioSurface() {
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
@@ -167,7 +166,7 @@ public class StudioSurface : Control {
     /// taller than the control.
     /// </summary>
     void Arrange() {
-        contentHeight = Place(ClientSize.Width);
+        int contentHeight = Place(ClientSize.Width);
         bool scrolls = contentHeight > ClientSize.Height && ClientSize.Height > 0;
         if (scrolls) Place(ClientSize.Width - scroll.Width - 8);
         scroll.Visible = scrolls;
