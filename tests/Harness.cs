@@ -48,7 +48,7 @@ public abstract class Harness : IDisposable {
     /// Runs act; each form other than the main window that opens meanwhile is answered by the next
     /// answer, or cancelled when none is left. Returns the titles of the forms that opened, in order.
     /// </summary>
-    protected static List<string> Modal(Action act, params Action<Form>[] answers) {
+    public static List<string> Modal(Action act, params Action<Form>[] answers) {
         Queue<Action<Form>> queue = new Queue<Action<Form>>(answers);
         HashSet<Form> seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         List<string> titles = new List<string>();
@@ -68,8 +68,8 @@ public abstract class Harness : IDisposable {
     /// </summary>
     static string Title(Form f) { FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance); return text == null ? f.Text : f.Text + ": " + text.GetValue(f); }
     protected static void Cancel(Form f) { f.DialogResult = DialogResult.Cancel; f.Close(); }
-    protected static void Press(Form f, string button) { ButtonIn(f, button).PerformClick(); }
-    protected static Action<Form> Yes = f => f.DialogResult = DialogResult.Yes, Ok = f => f.DialogResult = DialogResult.OK;
+    public static void Press(Form f, string button) { ButtonIn(f, button).PerformClick(); }
+    public static Action<Form> Yes = f => f.DialogResult = DialogResult.Yes, Ok = f => f.DialogResult = DialogResult.OK;
     /// <summary>
     /// Fills an EntryDialog by its captions (the control after each caption, or a check box by its
     /// text) and clicks Opslaan.

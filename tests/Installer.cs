@@ -10,7 +10,9 @@ public class InstallerTests : Harness {
 
     [Fact] public void TheBuiltApplicationIsThePublisherTemplate() {
         Assert.StartsWith("Deze versie is een uitgeverssjabloon.", Assert.Throws<InvalidDataException>(() => Licensing.ReadPublic()).Message);
-        Assert.Null(PolarSettings.Read());
+        Assert.Equal((null, false), (PolarSettings.Read().OrganizationId, PolarSettings.Read().Ready));
+        Assert.False(Activation.TryExisting());
+        Assert.StartsWith("Budget Studio: Deze versie is een uitgeverssjabloon.", Modal(() => Assert.False(Activation.Allow()), Ok).Single());
         byte[] application = setup::BudgetStudio.Setup.Payload();
         Assert.Equal(File.ReadAllBytes(typeof(Licensing).Assembly.Location), application);
         Assert.Equal((1, 1), (Count(application, Licensing.Marker), Count(application, PolarSettings.Marker)));

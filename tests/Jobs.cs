@@ -16,7 +16,7 @@ public class StartTests : Harness {
         }, Ok, Ok, Ok);
         Assert.Equal(new[] { "Budget Studio · proefperiode en abonnement",
             "Licentie: Gebruik voor je bestaande licentie de update-installer van je oorspronkelijke verkoper. Die bevat de juiste openbare sleutel.",
-            "Licentie: " + Subscription.StartupMessage, "Polar: De verkoper moet de Polar-betaallink nog instellen." }, seen);
+            "Licentie: De Polar-organisatie en het licentierecht zijn nog niet ingesteld.", "Polar: De verkoper moet de Polar-betaallink nog instellen." }, seen);
         Assert.Equal("Dashboard", Field<Label>("heading").Text);
         Assert.True(Surface.Visible);
         Assert.EndsWith("· Alleen lezen", Form.Text);
@@ -245,5 +245,29 @@ public class MistakeTests : Harness {
         Assert.True(open);
         Assert.Empty(Year.Items);
         Assert.False(File.Exists(Store.FilePath));
+    }
+}
+
+public class PreviewTests : Harness {
+    [Fact] public void APreviewShowsPagesButNeverWrites() {
+        Year.StandardIncome = 2000; Item("Huur", 900);
+        Form = new MainForm(Store, render: true); Form.Show(); Application.DoEvents();
+        Form.SelectMonth(3);
+        Assert.Equal("Maart " + Year.Year, Field<Label>("heading").Text);
+        Field<TextBox>("income").Text = "2500"; Click("Inkomen opslaan");
+        Assert.Equal(2500m, Year.Incomes[2]);
+        Form.ShowView(5);
+        Assert.Contains("edit Huur", Scan(5).Keys);
+        Modal(() => Form.Close());
+        Assert.False(File.Exists(Store.FilePath));
+    }
+}
+
+public class HelpTests : Harness {
+    [Fact] public void HelpNamesTheLicenceAndTheDataFolder() {
+        Open();
+        List<string> seen = Modal(() => typeof(MainForm).GetMethod("ShowHelp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Form, null), Ok);
+        Assert.StartsWith("Budget Studio: BUDGET STUDIO 2.1.1", seen.Single());
+        Assert.EndsWith("Licentie: Testomgeving\nGegevensmap: " + Store.Folder, seen.Single());
     }
 }

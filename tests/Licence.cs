@@ -95,6 +95,19 @@ public class PolarSettingsTests {
         Assert.False(PolarSettings.SafeUrl("https://polar.sh/polar_cl_abc", true));
     }
 
+    [Fact] public void ThePublisherSavesCheckedSettingsAndReadsThemBack() {
+        string file = Path.Combine(Licensing.Local, "Uitgever", "polar-settings.json");
+        PolarSettings s = Valid();
+        string[] values = { s.OrganizationId, s.BenefitId, "https://buy.polar.sh/polar_cl_abc", "" };
+        Action<System.Windows.Forms.Form> fill = f => { var boxes = f.Controls.OfType<System.Windows.Forms.TextBox>().ToArray(); for (int i = 0; i < 4; i++) boxes[i].Text = values[i]; f.Controls.OfType<System.Windows.Forms.CheckBox>().Single().Checked = true; Harness.Press(f, "Opslaan"); };
+        try {
+            List<string> seen = Harness.Modal(() => PolarSettings.ConfigurePublisher(null), f => { fill(f); values[2] = s.CheckoutUrl; fill(f); }, Harness.Ok);
+            Assert.Equal("Polar-instellingen: De betaallink en de gekozen test- of productieomgeving komen niet overeen.", seen[1]);
+            PolarSettings saved = PolarSettings.PublisherRead();
+            Assert.Equal((s.OrganizationId, s.BenefitId, s.CheckoutUrl, true), (saved.OrganizationId, saved.BenefitId, saved.CheckoutUrl, saved.Sandbox));
+        } finally { File.Delete(file); }
+    }
+
     [Fact] public void PatchWritesTheSettingsIntoTheOneSlot() {
         byte[] slot = new byte[PolarSettings.SlotLength], junk = Encoding.ASCII.GetBytes("MZ..");
         byte[] template = junk.Concat(PolarSettings.Marker).Concat(Enumerable.Repeat((byte)7, PolarSettings.SlotLength)).Concat(junk).ToArray();

@@ -196,8 +196,8 @@ namespace BudgetStudio {
                     if(!br.ReadBytes(Marker.Length).SequenceEqual(Marker))throw new InvalidDataException("Ongeldige Polar-instellingen.");
                     byte[] data=br.ReadBytes(SlotLength);if(data.Length!=SlotLength)throw new InvalidDataException("Onvolledige Polar-instellingen.");
                     // The slot is zero-filled after the JSON, so trailing NULs are stripped before
-                    // parsing.
-                    return DataStore.Serializer().Deserialize<PolarSettings>(Encoding.UTF8.GetString(data).TrimEnd('\0'));
+                    // parsing; an all-zero slot (the template) gives empty settings.
+                    return DataStore.Serializer().Deserialize<PolarSettings>(Encoding.UTF8.GetString(data).TrimEnd('\0'))??new PolarSettings();
                 }
             }
         }
