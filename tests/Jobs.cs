@@ -123,9 +123,11 @@ public class YearTests : Harness {
 
 public class TransactionTests : Harness {
     [Fact] public void PaymentAddedChangedAndDeletedAsPaidFollows() {
-        Item("Boodschappen", 400);
+        Item("Boodschappen", 400, category: "Huishouden"); Item("Vakantie", 100, pot: true);
         Open(); Form.SelectMonth(3);
-        Modal(() => ClickSurface(Scan(4)["new payment"]), Fill("Bedrag", "25", "Datum (leeg = 01-03-" + Year.Year + ")", "05-03-" + Year.Year, "Omschrijving", "Markt"));
+        object[] offered = null;
+        Modal(() => ClickSurface(Scan(4)["new payment"]), f => { offered = f.Controls.OfType<ComboBox>().Single().Items.Cast<object>().ToArray(); Fill("Bedrag", "25", "Datum (leeg = 01-03-" + Year.Year + ")", "05-03-" + Year.Year, "Omschrijving", "Markt")(f); });
+        Assert.Equal(new object[] { "Boodschappen · Huishouden" }, offered);
         Assert.Equal((25m, Year.Year + "-03-05"), (SavedYear.Items[0].Paid[2], SavedYear.Payments.Single().Date));
         Modal(() => ClickSurface(Scan(4)["payment Markt"]), Fill("Bedrag", "30"));
         Assert.Equal(30m, SavedYear.Items[0].Paid[2]);

@@ -33,8 +33,8 @@ public partial class MainForm {
 	static string ItemText(BudgetItem i) { return i.Name + " · " + i.Category; }
 	void EditTransaction(PaymentEntry existing) {
 		if (!TryEdit()) return;
-		// Pots are always offered. Expenses are offered only when visible in this month.
-		BudgetItem[] available = year.Items.Where(i => i.IsPot || Calc.Visible(year, i, month)).ToArray();
+		// Only expenses visible in this month are offered: Payments.Record refuses a pot.
+		BudgetItem[] available = year.Items.Where(IsActiveExpense).ToArray();
 		if (available.Length == 0) { MessageBox.Show(this, "Voeg eerst een uitgavenpost of spaarpotje toe.", Brand.AppName); return; }
 		using (EntryDialog dialog = new EntryDialog(existing == null ? "Nieuwe betaling" : "Betaling bewerken", 520)) {
 			// If the payment's item is not in the list, the first entry is preselected.
