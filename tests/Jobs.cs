@@ -8,7 +8,26 @@ using Xunit;
 
 public class StartTests : Harness {
     public StartTests() : base(licensed: false) { }
-    [Fact] public void TemplateOpensOnTheDashboardReadOnlyUnderTheLicenceWindow() {
+    [Fact] public void MainOpensThePointedFolderOnTheDashboardReadOnlyUnderTheLicenceWindow() {
+        string elsewhere = Path.Combine(Folder, "elders"), pointer = Path.Combine(Licensing.Local, "gegevensmap.txt"), heading = null, title = null;
+        Directory.CreateDirectory(Licensing.Local);
+        File.WriteAllText(pointer, elsewhere + "\n");
+        try {
+            List<string> seen = Modal(() => Program.Main(new string[0]), f => {
+                Form = Application.OpenForms.OfType<MainForm>().Single();
+                heading = Field<Label>("heading").Text; title = Form.Text;
+                Press(f, "Terug naar begroting");
+                // Closed from the main loop once the dialog's own loop has ended.
+                Timer later = new Timer { Interval = 200 }; later.Tick += (s, e) => { later.Dispose(); Form.Close(); }; later.Start();
+            });
+            Assert.Equal("Budget Studio · proefperiode en abonnement", seen.Single());
+        } finally { File.Delete(pointer); }
+        Assert.Equal(("Dashboard", elsewhere), (heading, Form.Store.Folder));
+        Assert.EndsWith("· Alleen lezen", title);
+        Assert.False(Subscription.Access.CanWrite);
+    }
+
+    [Fact] public void TheLicenceWindowRefusesKeysTheTemplateCannotCheck() {
         List<string> seen = Modal(Open, f => {
             f.Controls.OfType<TextBox>().Single().Text = "BS1-abc.def"; Press(f, "Activeren");
             f.Controls.OfType<TextBox>().Single().Text = "polar-sleutel-1234"; Press(f, "Activeren");
@@ -17,9 +36,6 @@ public class StartTests : Harness {
         Assert.Equal(new[] { "Budget Studio · proefperiode en abonnement",
             "Licentie: Gebruik voor je bestaande licentie de update-installer van je oorspronkelijke verkoper. Die bevat de juiste openbare sleutel.",
             "Licentie: De Polar-organisatie en het licentierecht zijn nog niet ingesteld.", "Polar: De verkoper moet de Polar-betaallink nog instellen." }, seen);
-        Assert.Equal("Dashboard", Field<Label>("heading").Text);
-        Assert.True(Surface.Visible);
-        Assert.EndsWith("· Alleen lezen", Form.Text);
         Assert.False(Subscription.Access.CanWrite);
     }
 }
