@@ -43,6 +43,10 @@ public abstract class Harness : IDisposable {
     protected static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; } }
     protected static Button ButtonIn(Control root, string text) { return All(root).OfType<Button>().First(b => b.Text == text); }
     protected void Click(string text) { ButtonIn(Form, text).PerformClick(); }
+    /// <summary>
+    /// What a menu item of Bestand or Instellingen runs.
+    /// </summary>
+    protected void Menu(string method) { typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, null); }
 
     /// <summary>
     /// Runs act; each form other than the main window that opens meanwhile is answered by the next
@@ -52,15 +56,21 @@ public abstract class Harness : IDisposable {
         Queue<Action<Form>> queue = new Queue<Action<Form>>(answers);
         HashSet<Form> seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         List<string> titles = new List<string>();
+        Exception failure = null;
         using (Timer timer = new Timer { Interval = 40 }) {
             // The answer is posted, so the tick returns and a form that the answer opens is seen too.
+            // An answer that fails cancels its form, so the run goes on and the test fails.
             timer.Tick += (s, e) => {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                    if (f.Visible && !(f is MainForm) && seen.Add(f)) { titles.Add(Title(f)); Action<Form> answer = queue.Count > 0 ? queue.Dequeue() : Cancel; f.BeginInvoke(answer, f); }
+                    if (f.Visible && !(f is MainForm) && seen.Add(f)) {
+                        titles.Add(Title(f)); Action<Form> answer = queue.Count > 0 ? queue.Dequeue() : Cancel;
+                        f.BeginInvoke((Action)(() => { try { answer(f); } catch (Exception ex) { failure = failure ?? ex; Cancel(f); } }));
+                    }
             };
             timer.Start();
             act();
         }
+        if (failure != null) throw new InvalidOperationException("An answer failed: " + failure.Message, failure);
         return titles;
     }
     /// <summary>

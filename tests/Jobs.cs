@@ -210,7 +210,7 @@ public class AppearanceTests : Harness {
 
 public class FileTests : Harness {
     void Menu(string method, string path, params Action<Form>[] more) {
-        Modal(() => typeof(MainForm).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Form, null),
+        Modal(() => Menu(method),
             new Action<Form>[] { f => { All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; Press(f, method == "Restore" ? "Open" : "Save"); } }.Concat(more).ToArray());
     }
     [Fact] public void BackupRestoreAndCsv() {
@@ -230,6 +230,22 @@ public class FileTests : Harness {
         Menu("Restore", backup, Yes);
         Assert.Equal("Huur", SavedYear.Items.Single().Name);
         Assert.Single(Directory.GetFiles(Path.Combine(Folder, "Backups")), f => DataStore.Read(File.ReadAllBytes(f)).Books[0].Years[0].Items.Count == 0);
+    }
+}
+
+public class DataFolderTests : Harness {
+    [Fact] public void AnotherFolderGetsACopyOfTheDataAndIsRemembered() {
+        Item("Huur", 900);
+        string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "budget-" + Guid.NewGuid().ToString("N")), pointer = Path.Combine(Licensing.Local, "gegevensmap.txt");
+        Directory.CreateDirectory(target);
+        Open();
+        try {
+            // Mono's folder browser is pointed at the folder as a click in its tree would.
+            List<string> seen = Modal(() => Menu("ChangeFolder"), f => { TreeView tree = All(f).OfType<TreeView>().Single(); tree.GetType().GetProperty("SelectedPath").SetValue(tree, target); Press(f, "OK"); }, Yes);
+            Assert.Equal("Gegevensmap: Kopieer je begrotingen naar deze map?", seen[1]);
+            Assert.Equal((target, target), (Form.Store.Folder, File.ReadAllText(pointer)));
+            Assert.Equal("Huur", DataStore.Read(File.ReadAllBytes(Path.Combine(target, "begrotingen.json"))).Books[0].Years[0].Items.Single().Name);
+        } finally { Modal(() => Form.Close()); Form.Store.Dispose(); Directory.Delete(target, true); File.Delete(pointer); }
     }
 }
 
@@ -284,7 +300,7 @@ public class PreviewTests : Harness {
 public class HelpTests : Harness {
     [Fact] public void HelpNamesTheLicenceAndTheDataFolder() {
         Open();
-        List<string> seen = Modal(() => typeof(MainForm).GetMethod("ShowHelp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Form, null), Ok);
+        List<string> seen = Modal(() => Menu("ShowHelp"), Ok);
         Assert.StartsWith("Budget Studio: BUDGET STUDIO 2.1.1", seen.Single());
         Assert.EndsWith("Licentie: Testomgeving\nGegevensmap: " + Store.Folder, seen.Single());
     }

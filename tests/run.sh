@@ -7,5 +7,5 @@ cd "$(dirname "$0")/.."
 dotnet build tests -c Release -nologo -v:q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 scratch=$(mktemp -d)
-LANG=nl_NL.UTF-8 HOME="$scratch" xvfb-run -a -s "-screen 0 1600x1000x24" \
+LANG=nl_NL.UTF-8 HOME="$scratch" timeout 1200 xvfb-run -a -s "-screen 0 1600x1000x24" \
   mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/BudgetStudio.Tests.dll
