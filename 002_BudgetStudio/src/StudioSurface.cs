@@ -106,7 +106,8 @@ public class StudioSurface : Control {
             decimal planned = 0, paid = 0;
             // A paid month left empty counts as 0, as in the year closing.
             foreach (BudgetItem i in g) for (int m = Year.FirstMonth; m <= 12; m++) { planned += i.Budget(m); paid += i.Paid[m - 1] ?? 0; }
-            Row(g.Key, g.Count() == 1 ? "1 post" : g.Count() + " posten", CategoryColor(g.Key), new[] { "Gepland", "Betaald" }, new decimal?[] { planned, paid }, paid, planned, () => Navigate?.Invoke(1), CategoryColor(g.Key));
+            Color color = CategoryColor(g.Key);
+            Row(g.Key, g.Count() == 1 ? "1 post" : g.Count() + " posten", color, new[] { "Gepland", "Betaald" }, new decimal?[] { planned, paid }, paid, planned, () => Navigate?.Invoke(1), color);
         }
     }
     static string CategoryName(string category) { return string.IsNullOrWhiteSpace(category) ? "Overig" : category.Trim(); }
