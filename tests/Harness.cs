@@ -98,6 +98,17 @@ public abstract class Harness : IDisposable {
     }
     protected static string Value(Form f, string caption) { List<Control> c = f.Controls.Cast<Control>().ToList(); return c[c.IndexOf(c.First(x => x.Text == caption)) + 1].Text; }
 
+    static readonly MethodInfo dialogKey = typeof(DataGridView).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance);
+    /// <summary>
+    /// Types into a cell and ends the edit with Enter through the grid's own key handling, as the
+    /// keyboard does; then lets the posted work run. The grid has moved on to the next row.
+    /// </summary>
+    protected static void Type(DataGridView grid, int row, string column, string text) {
+        grid.Focus(); Application.DoEvents();
+        grid.CurrentCell = grid.Rows[row].Cells[column]; grid.BeginEdit(true); grid.EditingControl.Text = text;
+        dialogKey.Invoke(grid, new object[] { Keys.Enter }); Application.DoEvents();
+        Xunit.Assert.Equal((row + 1, column), (grid.CurrentCell.RowIndex, grid.Columns[grid.CurrentCell.ColumnIndex].Name));
+    }
     static readonly MethodInfo mouseClick = typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
     protected StudioSurface Surface { get { return Field<StudioSurface>("surface"); } }
     protected void ClickSurface(Point p) { mouseClick.Invoke(Surface, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) }); }

@@ -70,21 +70,17 @@ public class MonthPlanningTests : Harness {
         Assert.Equal(1, Field<DataGridView>("pots").Rows.Count);
     }
 
-    void Type(DataGridView grid, string column, string text) {
-        grid.Focus(); Application.DoEvents();
-        grid.CurrentCell = grid.Rows[0].Cells[column]; grid.BeginEdit(true); grid.EditingControl.Text = text; grid.EndEdit();
-    }
     [Fact] public void EditStopResetAndGridAmounts() {
-        Item("Huur", 900); Item("Vakantie", 100, pot: true);
+        Item("Huur", 900); Item("Water", 30); Item("Vakantie", 100, pot: true); Item("Buffer", 50, pot: true);
         Open(); Form.SelectMonth(3);
         DataGridView expenses = Field<DataGridView>("expenses"), pots = Field<DataGridView>("pots");
-        Type(expenses, "paid", "12,50");
+        Type(expenses, 0, "paid", "12,50");
         Assert.Equal(12.5m, SavedYear.Items[0].Paid[2]);
-        Type(pots, "ending", "50");
-        Assert.Equal(50m, SavedYear.Items[1].PotBalances[2]);
-        Click("Automatisch potje");
-        Assert.Null(SavedYear.Items[1].PotBalances[2]);
-        expenses.Focus(); Application.DoEvents();
+        Type(pots, 0, "ending", "50");
+        Assert.Equal(50m, SavedYear.Items[2].PotBalances[2]);
+        pots.CurrentCell = pots.Rows[0].Cells[0]; Click("Automatisch potje");
+        Assert.Null(SavedYear.Items[2].PotBalances[2]);
+        expenses.Focus(); expenses.CurrentCell = expenses.Rows[0].Cells[0]; Application.DoEvents();
         Modal(() => Click("Bewerken"), Fill("Maandelijks budget", "1.000"));
         Assert.Equal((1000m, 900m), (SavedYear.Items[0].Monthly, SavedYear.Items[0].Budget(2)));
         Modal(() => Click("Post stoppen"), Yes);
@@ -111,9 +107,7 @@ public class YearTests : Harness {
         Year.StandardIncome = 2000; Item("Huur", 500);
         Open(); Form.ShowView(1);
         DataGridView overview = Field<DataGridView>("overview");
-        overview.Focus(); Application.DoEvents();
-        overview.CurrentCell = overview.Rows.Cast<DataGridViewRow>().Single(r => (int)r.Tag == 3).Cells["income"];
-        overview.BeginEdit(true); overview.EditingControl.Text = "2400"; overview.EndEdit();
+        Type(overview, overview.Rows.Cast<DataGridViewRow>().Single(r => (int)r.Tag == 3).Index, "income", "2400");
         Assert.Equal(2400m, SavedYear.Incomes[2]);
         Form.ShowView(2);
         var rows = Field<DataGridView>("closing").Rows.Cast<DataGridViewRow>().ToDictionary(r => (string)r.Cells["name"].Value, r => r.Cells["ending"].Value);

@@ -470,7 +470,12 @@ public partial class MainForm : Form {
 			Commit();
 		} catch (Exception ex) { MessageBox.Show(this, ex.Message, "Bedrag controleren"); }
 		// The refresh always runs, so a rejected value is replaced by the stored one.
-		RefreshView();
+		RefreshAfterEdit(g);
+	}
+	// The rows are rebuilt once the grid has finished ending the edit and moving its current cell
+	// (Enter, Tab or a click); the current cell is then put back where the grid moved it.
+	void RefreshAfterEdit(DataGridView g) {
+		BeginInvoke((Action)(() => { Point cell = g.CurrentCellAddress; RefreshView(); if (g.Visible && cell.Y >= 0 && cell.Y < g.Rows.Count) g.CurrentCell = g.Rows[cell.Y].Cells[cell.X]; }));
 	}
 	void EditOverview(DataGridViewCellEventArgs e) {
 		if (loading || e.RowIndex < 0 || overview.Rows[e.RowIndex].Tag == null) return; if (!Subscription.Access.CanWrite) { RefreshView(); return; }
@@ -481,7 +486,7 @@ public partial class MainForm : Form {
 			if (!string.IsNullOrWhiteSpace(text)) { decimal parsed; if (!Brand.Parse(text, out parsed) || parsed < 0) throw new ArgumentException("Vul een geldig positief inkomen in, of 0."); value = parsed; }
 			year.Incomes[m - 1] = value; Commit();
 		} catch (Exception ex) { MessageBox.Show(this, ex.Message, "Inkomen controleren"); }
-		RefreshView();
+		RefreshAfterEdit(overview);
 	}
 	void SaveIncome() {
 		if (loading || !Subscription.Access.CanWrite) return;
