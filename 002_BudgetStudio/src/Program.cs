@@ -37,11 +37,11 @@ public static class Program { static System.Threading.ThreadExceptionEventHandle
    using(Microsoft.Win32.RegistryKey k=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall",true))if(k!=null)k.DeleteSubKeyTree("BudgetStudio",false);
    // Single quotes are doubled to fit inside PowerShell literals. The 3-second sleep lets this
    // process exit and release its exe. The folder is removed only when empty, so any other files
-   // are kept.
+   // are kept. PowerShell starts in the temp folder: it won't remove its own current folder.
    string q=exe.Replace("'","''"),dir=InstallPath.Replace("'","''"),cmd="Start-Sleep -Seconds 3; Remove-Item -LiteralPath '"+q+"' -Force; if ((Get-ChildItem -LiteralPath '"+dir+"' -Force | Measure-Object).Count -eq 0) { Remove-Item -LiteralPath '"+dir+"' -Force }";
    // EncodedCommand expects Base64 of UTF-16LE text, which Encoding.Unicode produces.
    string enc=Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(cmd));
-   System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe","-NoProfile -WindowStyle Hidden -EncodedCommand "+enc){UseShellExecute=false,CreateNoWindow=true,WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden});
+   System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe","-NoProfile -WindowStyle Hidden -EncodedCommand "+enc){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=Path.GetTempPath(),WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden});
    MessageBox.Show("Budget Studio wordt verwijderd. Je gegevens blijven bewaard.","Budget Studio");
   } catch(Exception ex){MessageBox.Show(ex.Message,"Verwijderen");}
  }
