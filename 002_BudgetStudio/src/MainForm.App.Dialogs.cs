@@ -177,14 +177,17 @@ public partial class MainForm {
 		monthList.BackColor = Look.Panel; monthList.ForeColor = Look.Text; monthList.Invalidate();
 	}
 	void FileMenu(Control anchor) {
-		new ContextMenuStrip { Items = {
+		ContextMenuStrip menu = new ContextMenuStrip { Items = {
 			{ "Reservekopie opslaan…", null, (s,e) => Backup() },
 			{ "Reservekopie terugzetten…", null, (s,e) => Restore() },
 			{ "CSV exporteren…", null, (s,e) => ExportCsv() },
 			new ToolStripSeparator(),
 			{ "Gegevensmap openen", null, (s,e) => System.Diagnostics.Process.Start("explorer.exe", Store.Folder) },
 			{ "Gegevensmap kiezen…", null, (s,e) => ChangeFolder() }
-		} }.Show(anchor, new Point(0, anchor.Height));
+		} };
+		// A new menu is made each time, so each is disposed once it has closed.
+		menu.Closed += (s,e) => BeginInvoke((Action)menu.Dispose);
+		menu.Show(anchor, new Point(0, anchor.Height));
 	}
 	bool Backup() {
 		SaveFileDialog dialog = new SaveFileDialog { Filter = "Budget Studio reservekopie (*.json)|*.json", FileName = "Budget-Studio-reservekopie-" + DateTime.Now.ToString("yyyy-MM-dd") + ".json" };

@@ -90,13 +90,16 @@ public partial class MainForm {
 	/// </summary>
 	void ShiftMonth(int delta) { int next = month + delta; if (next < year.FirstMonth || next > 12) return; month = next; loading=true; monthList.SelectedIndex=month-1; loading=false; surface.ResetScroll(); RefreshView(); }
 	void Preferences(Control anchor) {
-		new ContextMenuStrip { Items = {
+		ContextMenuStrip menu = new ContextMenuStrip { Items = {
 			{ "Licentie en abonnement…", null, (s,e) => ShowSubscription() },
 			{ "Uitleg…", null, (s,e) => ShowHelp() },
 			{ "Uiterlijk en categoriekleuren…", null, (s,e) => Appearance() },
 			{ "Jaar en inkomen…", null, (s,e) => YearSettings() },
 			{ "Bestanden en reservekopieën…", null, (s,e) => FileMenu(anchor) }
-		} }.Show(anchor, new Point(anchor.Width,0));
+		} };
+		// A new menu is made each time, so each is disposed once it has closed.
+		menu.Closed += (s,e) => BeginInvoke((Action)menu.Dispose);
+		menu.Show(anchor, new Point(anchor.Width,0));
 	}
 	void EditIncome() {
 		if (!TryEdit()) return;
