@@ -128,6 +128,11 @@ public class YearTests : Harness {
         Modal(() => Click("+ Begroting"), Fill("Naam van de begroting", "Vakantiehuis"));
         Assert.Equal("Vakantiehuis", Saved.Books[1].Name);
         Assert.Equal("Vakantiehuis", Field<ComboBox>("bookBox").Text);
+        // Switching to a book whose year starts later moves to its first month.
+        Modal(() => Click("Jaarinstellingen"), Fill("Eerste begrotingsmaand in dit bestand", "Juni"));
+        Field<ComboBox>("bookBox").SelectedIndex = 0; Form.SelectMonth(3);
+        Field<ComboBox>("bookBox").SelectedIndex = 1;
+        Assert.Equal(("Juni " + (Year.Year + 1), 5), (Field<Label>("heading").Text, Field<ListBox>("monthList").SelectedIndex));
     }
 }
 

@@ -141,8 +141,9 @@ public partial class MainForm : Form {
 		top.Controls.Add(yearBox);
 		Button addBook = Look.Button("+ Begroting", (s, e) => AddBook(), 125); addBook.Left = 416; addBook.Top = 71; top.Controls.Add(addBook);
 		Button addYear = Look.Button("+ Jaar", (s, e) => AddYear(), 95); addYear.Left = 550; addYear.Top = 71; top.Controls.Add(addYear);
-		// A book change also picks its year, because the previous year belongs to another book.
-		bookBox.SelectedIndexChanged += (s, e) => { if (!loading && bookBox.SelectedItem != null) { book = (BudgetBook)bookBox.SelectedItem; ChooseYear(); RefreshView(); } };
+		// A book change also picks its year, because the previous year belongs to another book. The
+		// month is clamped to that year's FirstMonth.
+		bookBox.SelectedIndexChanged += (s, e) => { if (!loading && bookBox.SelectedItem != null) { book = (BudgetBook)bookBox.SelectedItem; ChooseYear(); month = Math.Max(year.FirstMonth, month); loading = true; monthList.SelectedIndex = month - 1; loading = false; RefreshView(); } };
 		// yearBox is filled from book.Years, so exactly one year matches. The month is clamped to
 		// the new year's FirstMonth.
 		yearBox.SelectedIndexChanged += (s, e) => { if (!loading && yearBox.SelectedItem != null) { year = book.Years.Single(y => y.Year == (int)yearBox.SelectedItem); month = Math.Max(year.FirstMonth, month); loading = true; monthList.SelectedIndex = month - 1; loading = false; RefreshView(); } };
