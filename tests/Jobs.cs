@@ -138,16 +138,19 @@ public class YearTests : Harness {
 
 public class TransactionTests : Harness {
     [Fact] public void PaymentAddedChangedAndDeletedAsPaidFollows() {
-        Item("Boodschappen", 400, category: "Huishouden"); Item("Vakantie", 100, pot: true);
+        Item("Boodschappen", 400, category: "Huishouden"); Item("Vakantie", 100, pot: true); Item("Benzine", 100, category: "Auto");
         Open(); Form.SelectMonth(3);
         object[] offered = null;
         Modal(() => ClickSurface(Scan(4)["new payment"]), f => { offered = f.Controls.OfType<ComboBox>().Single().Items.Cast<object>().ToArray(); Fill("Bedrag", "25", "Datum (leeg = 01-03-" + Year.Year + ")", "05-03-" + Year.Year, "Omschrijving", "Markt")(f); });
-        Assert.Equal(new object[] { "Boodschappen · Huishouden" }, offered);
+        Assert.Equal(new object[] { "Boodschappen · Huishouden", "Benzine · Auto" }, offered);
         Assert.Equal((25m, Year.Year + "-03-05"), (SavedYear.Items[0].Paid[2], SavedYear.Payments.Single().Date));
         Modal(() => ClickSurface(Scan(4)["payment Markt"]), Fill("Bedrag", "30"));
         Assert.Equal(30m, SavedYear.Items[0].Paid[2]);
+        // Another post chosen while editing: the payment and its amount move there.
+        Modal(() => ClickSurface(Scan(4)["payment Markt"]), Fill("Post of spaarpotje", "Benzine · Auto"));
+        Assert.Equal((0m, 30m, Year.Year + "-03-05"), (SavedYear.Items[0].Paid[2], SavedYear.Items[2].Paid[2], SavedYear.Payments.Single(p => p.ItemId == SavedYear.Items[2].Id).Date));
         Modal(() => ClickSurface(Scan(4)["payment Markt"]), f => Press(f, "Betaling verwijderen"), Yes);
-        Assert.Equal(0m, SavedYear.Items[0].Paid[2]);
+        Assert.Equal(0m, SavedYear.Items[2].Paid[2]);
         Assert.Empty(SavedYear.Payments);
     }
 }

@@ -60,7 +60,9 @@ public partial class MainForm {
 					// Dates are stored as yyyy-MM-dd. An empty string means no date.
 					when = parsed.ToString("yyyy-MM-dd");
 				}
-				if (existing == null) Payments.Record(year, available[itemBox.SelectedIndex], month, value, when, note.Text.Trim()); else Payments.Change(year, existing, value, when, note.Text.Trim());
+				// A payment given another post is recorded there and removed from its old post.
+				if (existing != null && existing.ItemId == available[itemBox.SelectedIndex].Id) Payments.Change(year, existing, value, when, note.Text.Trim());
+				else { Payments.Record(year, available[itemBox.SelectedIndex], month, value, when, note.Text.Trim()); if (existing != null) Payments.Remove(year, existing); }
 			});
 			if (dialog.ShowDialog(this) == DialogResult.OK) { Commit(); loading = true; monthList.SelectedIndex = month - 1; loading = false; RefreshView(); }
 		}
