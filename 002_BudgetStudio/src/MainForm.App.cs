@@ -362,7 +362,7 @@ public partial class MainForm : Form {
 		year = book.Years.FirstOrDefault(y => y.Year == Store.Data.LastYear) ?? book.Years.OrderByDescending(y => y.Year).First();
 		yearBox.SelectedItem = year.Year; loading = old;
 	}
-	string Amount(decimal? n) { return n == null ? "Nog invullen" : Brand.Money(n.Value); }
+	internal static string Amount(decimal? n) { return n == null ? "Nog invullen" : Brand.Money(n.Value); }
 	public void ShowView(int value) { if (surface != null && view != value) surface.ResetScroll(); view = value; RefreshView(); }
 	public void SelectMonth(int value) { loading = true; month = value; monthList.SelectedIndex = month - 1; loading = false; view = 0; RefreshView(); }
 	void RefreshView() {

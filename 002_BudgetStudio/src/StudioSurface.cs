@@ -120,14 +120,13 @@ public class StudioSurface : Control {
         if (Data.CategoryColors != null && Data.CategoryColors.TryGetValue(name, out custom)) try { return ColorTranslator.FromHtml(custom); } catch { }
         return DefaultCategoryColor(name.Sum(c => c));
     }
-    static string Amount(decimal? n) { return n == null ? "Nog invullen" : Brand.Money(n.Value); }
     static Color AmountColor(decimal? n) { return n != null && n.Value < 0 ? Color.FromArgb(255, 143, 156) : Look.Text; }
     static void Write(Graphics g, string text, Font font, Rectangle r, Color color, TextFormatFlags align = TextFormatFlags.Left) { TextRenderer.DrawText(g, text, font, r, color, align | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine); }
     void Card(string title, decimal? value, Action click) {
         blocks.Add(new Block { Height = 96, Card = true, Click = click, Paint = (g, r) => {
             using (SolidBrush back = new SolidBrush(Look.Panel)) g.FillRectangle(back, r);
             Write(g, title, small, new Rectangle(r.X + 14, r.Y + 10, r.Width - 28, 22), Look.Muted);
-            Write(g, Amount(value), big, new Rectangle(r.X + 12, r.Y + 38, r.Width - 24, 44), AmountColor(value));
+            Write(g, MainForm.Amount(value), big, new Rectangle(r.X + 12, r.Y + 38, r.Width - 24, 44), AmountColor(value));
         } });
     }
     void Section(string text) { blocks.Add(new Block { Height = 34, Paint = (g, r) => Write(g, text, small, new Rectangle(r.X + 2, r.Y + 8, r.Width, 24), Look.Muted) }); }
@@ -152,7 +151,7 @@ public class StudioSurface : Control {
             for (int i = 0; i < captions.Length; i++) {
                 Rectangle column = new Rectangle(columns + i * 150, r.Y, 150, r.Height);
                 Write(g, captions[i], small, new Rectangle(column.X, r.Y + 8, 150, 22), Look.Muted, TextFormatFlags.Right);
-                Write(g, Amount(values[i]), bold, new Rectangle(column.X, r.Y + 30, 150, 24), AmountColor(values[i]), TextFormatFlags.Right);
+                Write(g, MainForm.Amount(values[i]), bold, new Rectangle(column.X, r.Y + 30, 150, 24), AmountColor(values[i]), TextFormatFlags.Right);
             }
             if (bar != null && max > 0) {
                 Rectangle track = new Rectangle(r.X + 16, r.Bottom - 8, r.Width - 32, 4);
