@@ -148,7 +148,8 @@ public class TransactionTests : Harness {
         Assert.Equal(30m, SavedYear.Items[0].Paid[2]);
         // Another post chosen while editing: the payment and its amount move there.
         Modal(() => ClickSurface(Scan(4)["payment Markt"]), Fill("Post of spaarpotje", "Benzine · Auto"));
-        Assert.Equal((0m, 30m, Year.Year + "-03-05"), (SavedYear.Items[0].Paid[2], SavedYear.Items[2].Paid[2], SavedYear.Payments.Single(p => p.ItemId == SavedYear.Items[2].Id).Date));
+        BudgetYear moved = SavedYear;
+        Assert.Equal((0m, 30m, moved.Items[2].Id, Year.Year + "-03-05"), (moved.Items[0].Paid[2], moved.Items[2].Paid[2], moved.Payments.Single().ItemId, moved.Payments.Single().Date));
         Modal(() => ClickSurface(Scan(4)["payment Markt"]), f => Press(f, "Betaling verwijderen"), Yes);
         Assert.Equal(0m, SavedYear.Items[2].Paid[2]);
         Assert.Empty(SavedYear.Payments);
